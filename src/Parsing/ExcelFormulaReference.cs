@@ -1,0 +1,10 @@
+using Cydano.FormulaEngine.Ast;
+using Numbers = Cydano.FormulaEngine.Serialization.DecimalCanonical;
+
+namespace Cydano.FormulaEngine.Parsing;
+
+internal enum ExcelTokenKind { Identifier, Number, Text, Operator, OpenParen, CloseParen, Semicolon, Comma, End }
+/// <summary>
+/// Position marks where the token starts in the source text.
+/// </summary>
+internal readonly record struct ExcelToken(ExcelTokenKind Kind, string Text, int Position);
