@@ -20,4 +20,6 @@ public enum ValueKind
     Date,
     Boolean,
     Text,
+    Months,
+    Year,
 }

@@ -93,9 +93,9 @@ internal static class RuntimeOps
         }
 
         var value = context.ExternalResolver(category, externalKey);
-        // An Empty result from the resolver means the value is unknown and fails the evaluation
+        // An unset result from the resolver means the value is unknown and fails the evaluation
         // instead of flowing on as a value.
-        if (value.Kind == ValueKind.Empty)
+        if (value.Kind == ValueKind.Any)
         {
             throw new FormulaEvaluationException(
                 $"The external resolver returned no value for {category}('{externalKey}').");

@@ -3,14 +3,6 @@ using System.Collections.ObjectModel;
 namespace Cydano.FormulaEngine.Evaluation;
 
 /// <summary>
-/// Resolves an external (dotted) input reference at evaluation time, e.g. <c>CONF_001.IKTIZL_UCRETI</c> (PRD §7.3).
-/// </summary>
-/// <param name="reference">The full dotted reference.</param>
-/// <param name="context">Contextual identifiers supplied by the caller (e.g. <c>P_ID</c>, <c>PER_ID</c>).</param>
-/// <returns>The resolved value, or <c>null</c> when the reference cannot currently be resolved.</returns>
-public delegate FormulaValue? ExternalValueResolver(string reference, IReadOnlyDictionary<string, FormulaValue> context);
-
-/// <summary>
 /// The bound inputs for one evaluation: definition names map to the runtime inputs, bound values, and rule tables
 /// the signature declares (PRD §7.2).
 /// </summary>

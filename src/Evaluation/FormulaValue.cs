@@ -27,7 +27,7 @@ public readonly struct FormulaValue : IEquatable<FormulaValue>
 
     /// <summary><c>true</c> for <see cref="ValueKind.Number"/> and the constant-holding kinds (money, count, rate, year, month, day).</summary>
     public bool IsNumeric => Kind is ValueKind.Number or ValueKind.Money or ValueKind.Count
-        or ValueKind.Rate or ValueKind.Year or ValueKind.Month or ValueKind.Day;
+        or ValueKind.Rate or ValueKind.Year or ValueKind.Months or ValueKind.Days;
 
     /// <summary>
     /// Only numeric kinds are accepted here, so a Date, Text or Boolean kind passed to this

@@ -241,7 +241,7 @@ public static class ExcelFormulaProjector
 
         private static FormulaNode Slab(SlabTable table, FormulaNode input)
         {
-            if (table.Mode == SlabMode.Bracket)
+            if (table.Mode == SlabMode.Lookup)
             {
                 // Highest matching lower bound wins; below the lowest is the evaluator's error.
                 FormulaNode result = Error();
@@ -253,8 +253,8 @@ public static class ExcelFormulaProjector
                     var band = table.Bands[i];
                     // When the table's value kind is not the default, the band value is multiplied
                     // by the input; otherwise the band value is returned as it is.
-                    var value = table.ValueKind != default ? Op(BinaryOperator.Multiply, Num(band.Value), input) : Num(band.Value);
-                    var when = Op(BinaryOperator.GreaterThanOrEqual, input, Num(band.From));
+                    FormulaNode value = table.ValueKind != default ? Op(BinaryOperator.Multiply, Num(band.Value), input) : Num(band.Value);
+                    FormulaNode when = Op(BinaryOperator.GreaterThanOrEqual, input, Num(band.From));
                     if (band.To is { } upper)
                     {
                         when = If(when, Op(BinaryOperator.LessThan, input, Num(upper)), new BooleanNode(false));

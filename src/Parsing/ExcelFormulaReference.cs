@@ -3,7 +3,6 @@ using Numbers = Cydano.FormulaEngine.Serialization.DecimalCanonical;
 
 namespace Cydano.FormulaEngine.Parsing;
 
-internal enum ExcelTokenKind { Identifier, Number, Text, Operator, OpenParen, CloseParen, Semicolon, Comma, End }
 /// <summary>
 /// Position marks where the token starts in the source text.
 /// </summary>

@@ -72,7 +72,7 @@ public static class FormulaValidator
                     "FE013",
                     cycle.Message,
                     path: null,
-                    formula: null));
+                    formulaName: null));
         }
 
         var formulaKinds = new Dictionary<string, ValueKind>(StringComparer.Ordinal);

@@ -24,7 +24,7 @@ public sealed class TestVector
         {
             // An Unset expectation could never be compared meaningfully against a produced value,
             // so it is rejected when the vector is built.
-            if (value.Kind == FormulaValueKind.Unset)
+            if (value.Kind == Ast.ValueKind.Any)
             {
                 throw new ArgumentException(
                     $"Expected value for '{formulaName}' is unset — every expectation needs a concrete value.",
