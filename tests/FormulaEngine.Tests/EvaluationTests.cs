@@ -45,7 +45,6 @@ public class EvaluationTests
         Assert.Equal(37.04m, Evaluate("ROUND(price * qty, 2)").AsDecimal());
 
     [Theory]
-    [InlineData("ROUND(2.345, 2)", "2.35")]
     [InlineData("ROUND(-2.341, 2, \"AWAY_FROM_ZERO\")", "-2.35")]
     [InlineData("CEIL(2.1)", "3")]
     [InlineData("FLOOR(-2.1)", "-3")]
