@@ -1030,7 +1030,7 @@ public static class FormulaValidator
         private static bool IsNumericKind(ValueKind kind) =>
             kind is ValueKind.Number or ValueKind.Money or ValueKind.Rate
                 or ValueKind.Percent or ValueKind.Days or ValueKind.Hours
-                or ValueKind.Months;
+                or ValueKind.Months or ValueKind.Count or ValueKind.Year;
 
         /// <summary>
         /// These are the divisors that turn Money into a Rate: Money per count, day, hour or month.

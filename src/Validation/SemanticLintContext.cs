@@ -20,7 +20,7 @@ public sealed class SemanticLintContext
     /// </summary>
     internal SemanticLintContext(
         IReadOnlyDictionary<string, FormulaNode> formulas,
-        DependencyGraph graph,
+        DependencyGraph? graph,
         ValidationSchema schema,
         List<ValidationDiagnostic> diagnostics)
     {
@@ -33,8 +33,11 @@ public sealed class SemanticLintContext
     /// <summary>All formulas being linted, keyed by name.</summary>
     public IReadOnlyDictionary<string, FormulaNode> Formulas { get; }
 
-    /// <summary>The dependency graph over <see cref="Formulas"/>.</summary>
-    public DependencyGraph Graph { get; }
+    /// <summary>
+    /// The dependency graph over <see cref="Formulas"/>, or null when the set has a cycle, which
+    /// ValidateSet reports as FE013.
+    /// </summary>
+    public DependencyGraph? Graph { get; }
 
     /// <summary>The validation environment the formulas are checked against.</summary>
     public ValidationSchema Schema { get; }

@@ -15,6 +15,8 @@ public class ValidationTests
             ["days"] = ValueKind.Days,
             ["pct"] = ValueKind.Percent,
             ["label"] = ValueKind.Text,
+            ["headcount"] = ValueKind.Count,
+            ["plan_year"] = ValueKind.Year,
         },
         Functions = new HashSet<string> { "ROUND", "QTY", "POLICY", "RATE", "SLAB", "DAYS_BETWEEN" },
         Quantities = new HashSet<string> { "hours" },
@@ -69,11 +71,19 @@ public class ValidationTests
         Assert.Equal(("FE012", ValidationSeverity.Warning), (result.Diagnostics[0].Code, result.Diagnostics[0].Severity));
     }
 
+    [Theory]
+    [InlineData("headcount * 2")]
+    [InlineData("plan_year + 1 > 2026")]
+    public void CountAndYearAreNumbers(string formula)
+    {
+        Assert.Empty(FormulaValidator.Validate(FormulaParser.Parse(formula), Schema).Diagnostics);
+    }
+
     [Fact]
     public void ValidateSetFlowsFormulaKindsAndRunsLints()
     {
         var lint = new SemanticLint(context => context.Report(new ValidationDiagnostic(
-            ValidationSeverity.Warning, "X01", string.Join(",", context.Graph.EvaluationOrder))));
+            ValidationSeverity.Warning, "X01", string.Join(",", context.Graph!.EvaluationOrder))));
 
         var result = FormulaValidator.ValidateSet(new Dictionary<string, FormulaNode>
         {
@@ -88,13 +98,16 @@ public class ValidationTests
     }
 
     [Fact]
-    public void ValidateSetReportsACycleOnce()
+    public void ValidateSetReportsACycleOnceAndLintsSeeNoGraph()
     {
+        bool? sawGraph = null;
         var result = FormulaValidator.ValidateSet(new Dictionary<string, FormulaNode>
         {
             ["a"] = FormulaParser.Parse("b + 1"),
             ["b"] = FormulaParser.Parse("a"),
-        }, Schema);
+        }, Schema, [context => sawGraph = context.Graph is not null]);
+
+        Assert.False(sawGraph);
 
         var cycle = Assert.Single(result.Diagnostics);
         Assert.Equal(("FE013", null, null), (cycle.Code, cycle.Path, cycle.FormulaName));
