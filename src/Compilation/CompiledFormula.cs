@@ -8,9 +8,9 @@ namespace Cydano.FormulaEngine.Compilation;
 /// </summary>
 public sealed class CompiledFormula
 {
-	private readonly Func<EvaluationContext, TraceCollector, FormulaValue> _body;
+	private readonly Func<EvaluationContext, TraceCollector?, FormulaValue> _body;
 
-	internal CompiledFormula(string hash, Func<EvaluationContext, TraceCollector, FormulaValue> body)
+	internal CompiledFormula(string hash, Func<EvaluationContext, TraceCollector?, FormulaValue> body)
 	{
 		Hash = hash;
 		_body = body;

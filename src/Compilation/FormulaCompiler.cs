@@ -44,7 +44,7 @@ public static class FormulaCompiler
         // A fresh builder per compile keeps the depth counter at zero at the start of every
         // compile.
         var body = new BodyBuilder(context, trace).Build(root);
-        var lambda = Expression.Lambda<Func<EvaluationContext, TraceCollector, FormulaValue>>(body, context, trace);
+        var lambda = Expression.Lambda<Func<EvaluationContext, TraceCollector?, FormulaValue>>(body, context, trace);
 
         // Compilation happens once here; every later run reuses this delegate.
         return new CompiledFormula(hash, lambda.Compile());

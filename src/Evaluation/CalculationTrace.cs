@@ -6,7 +6,7 @@ public sealed class CalculationTrace
     /// <summary>
     /// Entries must not be null; a null formula version is accepted.
     /// </summary>
-    public CalculationTrace(string formulaVersion, IReadOnlyList<TraceEntry> entries)
+    public CalculationTrace(string? formulaVersion, IReadOnlyList<TraceEntry> entries)
     {
         ArgumentNullException.ThrowIfNull(entries);
         FormulaVersion = formulaVersion;
