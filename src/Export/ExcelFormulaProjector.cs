@@ -243,7 +243,8 @@ public static class ExcelFormulaProjector
         {
             if (table.Mode == SlabMode.Lookup)
             {
-                // Highest matching lower bound wins; below the lowest is the evaluator's error.
+                // SlabTable keeps bands ascending and apart, so at most one band holds the input, as
+                // in the evaluator; an input below the first band or in a gap is the evaluator's error.
                 FormulaNode result = Error();
                 // Builds the nested IF from the last band back to the first, so the first band in
                 // the list is tested first in the output and the lowest-bound error ends up
