@@ -1,6 +1,3 @@
-using Cydano.FormulaEngine.Ast;
-using Numbers = Cydano.FormulaEngine.Serialization.DecimalCanonical;
-
 namespace Cydano.FormulaEngine.Parsing;
 
 /// <summary>

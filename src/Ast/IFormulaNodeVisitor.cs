@@ -1,21 +1,6 @@
 namespace Cydano.FormulaEngine.Ast;
 
 /// <summary>
-/// Discriminator for <see cref="FormulaNode"/>.
-/// </summary>
-public enum FormulaNodeKind
-{
-    Number,
-    Boolean,
-    Text,
-    Reference,
-    Parameter,
-    Unary,
-    Binary,
-    Function,
-}
-
-/// <summary>
 /// Visitor contract for walking an AST. Lets the host run validation, code
 /// generation, or trace instrumentation without each engine reimplementing
 /// the tree walk.
