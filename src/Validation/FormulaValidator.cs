@@ -69,7 +69,7 @@ public static class FormulaValidator
             diagnostics.Add(
                 new ValidationDiagnostic(
                     ValidationSeverity.Error,
-                    "FE013",
+                    ValidationCodes.Cycle,
                     cycle.Message,
                     path: null,
                     formulaName: null));
@@ -159,7 +159,7 @@ public static class FormulaValidator
                 {
                     if (!_depthReported)
                     {
-                        Report(ValidationSeverity.Error, "FE014", "Formula is nested too deeply to validate.");
+                        Report(ValidationSeverity.Error, ValidationCodes.NestingTooDeep, "Formula is nested too deeply to validate.");
                         _depthReported = true;
                     }
 
@@ -220,7 +220,7 @@ public static class FormulaValidator
 
             Report(
                 ValidationSeverity.Error,
-                "FE004",
+                ValidationCodes.UnknownReference,
                 $"Reference '{node.Name}' is not a declared context value or a formula in the set.");
             return ValueKind.Any;
         }
@@ -231,7 +231,7 @@ public static class FormulaValidator
             {
                 Report(
                     ValidationSeverity.Error,
-                    "FE003",
+                    ValidationCodes.UnboundParameter,
                     $"Parameter slot '{node.Name}' is unbound — instantiate the template with parameter values before validating as concrete content.");
             }
 
@@ -252,7 +252,7 @@ public static class FormulaValidator
                     || (defaultKind == ValueKind.Number && IsNumericKind(node.Type));
                 if (!compatible)
                 {
-                    Report(ValidationSeverity.Error, "FE010", $"Parameter '{node.Name}' declares type {node.Type} but its default is a {defaultKind} literal.");
+                    Report(ValidationSeverity.Error, ValidationCodes.TypeMismatch, $"Parameter '{node.Name}' declares type {node.Type} but its default is a {defaultKind} literal.");
                 }
             }
 
@@ -274,7 +274,7 @@ public static class FormulaValidator
             {
                 Report(
                     ValidationSeverity.Error,
-                    "FE010",
+                    ValidationCodes.TypeMismatch,
                     $"Operator 'not' requires a boolean but got {operand}.");
             }
 
@@ -331,7 +331,7 @@ public static class FormulaValidator
                 {
                     Report(
                         ValidationSeverity.Error,
-                        "FE011",
+                        ValidationCodes.PercentArithmetic,
                         $"A percent may be added to or subtracted from another percent only, not {other}. " +
                         "Convert it to a rate with PCT(x) first.");
                 }
@@ -368,7 +368,7 @@ public static class FormulaValidator
             // so this is a warning rather than an error.
             Report(
                 ValidationSeverity.Warning,
-                "FE012",
+                ValidationCodes.KindMismatch,
                 $"Operator '{op}' mixes {left} and {right}; the result kind is unknown.");
 
             return ValueKind.Any;
@@ -423,7 +423,7 @@ public static class FormulaValidator
             {
                 Report(
                     ValidationSeverity.Warning,
-                    "FE012",
+                    ValidationCodes.KindMismatch,
                     $"Multiplying {left} by {left} is rarely meaningful — should one side be a rate?");
 
                 return ValueKind.Any;
@@ -495,7 +495,7 @@ public static class FormulaValidator
                 {
                     Report(
                         ValidationSeverity.Error,
-                        "FE010",
+                        ValidationCodes.TypeMismatch,
                         ordering
                             ? $"Operator '{op}' requires two numbers or two dates but got {left} and {right}."
                             : $"Operator '{op}' cannot compare {left} with {right}.");
@@ -510,7 +510,7 @@ public static class FormulaValidator
                     {
                         Report(
                             ValidationSeverity.Error,
-                            "FE011",
+                            ValidationCodes.PercentArithmetic,
                             $"A percent compares only with another percent or a plain number, not {other}. " +
                             "Convert it to a rate with PCT(x) first.");
                     }
@@ -534,7 +534,7 @@ public static class FormulaValidator
             {
                 Report(
                     ValidationSeverity.Error,
-                    "FE001",
+                    ValidationCodes.UnknownFunction,
                     $"Unknown function '{node.Name}'. Supported functions: {FunctionRegistry.SupportedNames}.");
 
                 // Arguments of an unknown function are still visited so that their own problems
@@ -549,7 +549,7 @@ public static class FormulaValidator
                 // FE015 does not stop checking, so arity and argument kinds are still validated.
                 Report(
                     ValidationSeverity.Error,
-                    "FE015",
+                    ValidationCodes.FunctionNotAllowed,
                     $"Function '{node.Name}' is not allowed in this context.");
             }
 
@@ -557,7 +557,7 @@ public static class FormulaValidator
             {
                 Report(
                     ValidationSeverity.Error,
-                    "FE002",
+                    ValidationCodes.WrongArity,
                     $"{node.Name} requires {signature.Describe()} argument(s), got {node.Arguments.Count}.");
 
                 // A call with the wrong arity is not type-checked by signature, but its arguments
@@ -590,17 +590,17 @@ public static class FormulaValidator
                 case "SLAB":
                     return Slab(node);
                 case "QTY":
-                    KeyArgument(node, 0, "QTY code", _schema.Quantities, "FE005", "quantity");
+                    KeyArgument(node, 0, "QTY code", _schema.Quantities, ValidationCodes.UnknownQuantity, "quantity");
                     return ValueKind.Number;
                 case "POLICY":
                     return Policy(node);
                 case "RATE":
-                    KeyArgument(node, 0, "RATE code", _schema.Rates, "FE007", "rate");
+                    KeyArgument(node, 0, "RATE code", _schema.Rates, ValidationCodes.UnknownRate, "rate");
                     return ValueKind.Rate;
                 case "WAGE":
                     // No catalogue is passed, so the key is only required to be text and never
                     // checked by name.
-                    KeyArgument(node, 0, "WAGE key", null, "FE004", "external");
+                    KeyArgument(node, 0, "WAGE key", null, ValidationCodes.UnknownReference, "external");
                     return ValueKind.Any;
                 case "PCT":
                     // PCT turns a percent, or a plain number, into a rate.
@@ -612,7 +612,7 @@ public static class FormulaValidator
                         ReportAt(
                             "args[0]",
                             ValidationSeverity.Error,
-                            "FE010",
+                            ValidationCodes.TypeMismatch,
                             $"PCT accepts a percent or a plain number but got {percent}.");
                     }
 
@@ -645,7 +645,7 @@ public static class FormulaValidator
                 ReportAt(
                     "args[1]",
                     ValidationSeverity.Error,
-                    "FE010",
+                    ValidationCodes.TypeMismatch,
                     FormattableString.Invariant(
                         $"ROUND decimals must be a whole number between 0 and 28 but got {digits.Value}."));
             }
@@ -659,7 +659,7 @@ public static class FormulaValidator
                     ReportAt(
                         "args[2]",
                         ValidationSeverity.Error,
-                        "FE010",
+                        ValidationCodes.TypeMismatch,
                         $"ROUND mode requires text but got {mode}.");
                 }
                 else if (node.Arguments[2] is TextNode named
@@ -668,7 +668,7 @@ public static class FormulaValidator
                     ReportAt(
                         "args[2]",
                         ValidationSeverity.Error,
-                        "FE010",
+                        ValidationCodes.TypeMismatch,
                         $"Unknown ROUND mode '{named.Value}'. Supported modes: AWAY_FROM_ZERO, HALF_AWAY_FROM_ZERO.");
                 }
             }
@@ -706,7 +706,7 @@ public static class FormulaValidator
             {
                 Report(
                     ValidationSeverity.Error,
-                    "FE011",
+                    ValidationCodes.PercentArithmetic,
                     $"{node.Name} mixes percent with other kinds — a percent compares only with another percent.");
             }
 
@@ -722,7 +722,7 @@ public static class FormulaValidator
                 ReportAt(
                     "args[0]",
                     ValidationSeverity.Error,
-                    "FE010",
+                    ValidationCodes.TypeMismatch,
                     $"IF condition must be a boolean but got {condition}.");
             }
 
@@ -748,7 +748,7 @@ public static class FormulaValidator
                 ReportAt(
                     "args[0]",
                     ValidationSeverity.Error,
-                    "FE010",
+                    ValidationCodes.TypeMismatch,
                     $"SLAB table name requires text but got {valueKind}.");
 
                 return ValueKind.Any;
@@ -766,7 +766,7 @@ public static class FormulaValidator
                 ReportAt(
                     "args[0]",
                     ValidationSeverity.Error,
-                    "FE008",
+                    ValidationCodes.UnknownSlabTable,
                     $"Slab table '{tableName}' is not declared in the validation schema.");
 
                 return ValueKind.Any;
@@ -794,7 +794,7 @@ public static class FormulaValidator
                 ReportAt(
                     "args[0]",
                     ValidationSeverity.Error,
-                    "FE010",
+                    ValidationCodes.TypeMismatch,
                     $"POLICY key requires text but got {key}.");
 
                 return ValueKind.Any;
@@ -816,7 +816,7 @@ public static class FormulaValidator
             ReportAt(
                 "args[0]",
                 ValidationSeverity.Error,
-                "FE006",
+                ValidationCodes.UnknownPolicy,
                 $"Policy '{name}' is not declared in the validation schema.");
 
             return ValueKind.Any;
@@ -846,7 +846,7 @@ public static class FormulaValidator
             {
                 Report(
                     ValidationSeverity.Error,
-                    "FE011",
+                    ValidationCodes.PercentArithmetic,
                     "A percent is inert in multiplication and division and cannot flow through PRORATE — " +
                     "convert it to a rate with PCT(x) first.");
 
@@ -859,7 +859,7 @@ public static class FormulaValidator
                 ReportAt(
                     "args[1]",
                     ValidationSeverity.Error,
-                    "FE010",
+                    ValidationCodes.TypeMismatch,
                     FormattableString.Invariant(
                         $"PRORATE numerator must not be negative but got {shareNumber}."));
             }
@@ -871,7 +871,7 @@ public static class FormulaValidator
                 ReportAt(
                     "args[2]",
                     ValidationSeverity.Error,
-                    "FE010",
+                    ValidationCodes.TypeMismatch,
                     FormattableString.Invariant(
                         $"PRORATE denominator must be positive but got {periodNumber}."));
             }
@@ -885,8 +885,8 @@ public static class FormulaValidator
         private ValueKind DayCount(FunctionNode node)
         {
             // Both date names are checked even if the first one fails.
-            KeyArgument(node, 0, $"{node.Name} start date name", _schema.Dates, "FE009", "date");
-            KeyArgument(node, 1, $"{node.Name} end date name", _schema.Dates, "FE009", "date");
+            KeyArgument(node, 0, $"{node.Name} start date name", _schema.Dates, ValidationCodes.UnknownDate, "date");
+            KeyArgument(node, 1, $"{node.Name} end date name", _schema.Dates, ValidationCodes.UnknownDate, "date");
             return ValueKind.Days;
         }
 
@@ -919,7 +919,7 @@ public static class FormulaValidator
                 ReportAt(
                     $"args[{index}]",
                     ValidationSeverity.Error,
-                    "FE010",
+                    ValidationCodes.TypeMismatch,
                     $"{role} requires text but got {kind}.");
 
                 return;
@@ -947,7 +947,7 @@ public static class FormulaValidator
 
             Report(
                 ValidationSeverity.Error,
-                "FE010",
+                ValidationCodes.TypeMismatch,
                 $"Operator '{op}' requires numeric operands but got {kind}.");
 
             return false;
@@ -967,7 +967,7 @@ public static class FormulaValidator
             ReportAt(
                 $"args[{index}]",
                 ValidationSeverity.Error,
-                "FE010",
+                ValidationCodes.TypeMismatch,
                 $"{role} requires a number but got {kind}.");
 
             return false;
@@ -979,7 +979,7 @@ public static class FormulaValidator
             {
                 Report(
                     ValidationSeverity.Error,
-                    "FE010",
+                    ValidationCodes.TypeMismatch,
                     $"Operator '{op}' requires boolean operands but got {kind}.");
             }
         }
@@ -995,7 +995,7 @@ public static class FormulaValidator
 
             Report(
                 ValidationSeverity.Error,
-                "FE011",
+                ValidationCodes.PercentArithmetic,
                 $"A percent is inert in multiplication and division ('{op}') — convert it to a rate with PCT(x) first.");
 
             return false;

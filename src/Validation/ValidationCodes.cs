@@ -1,7 +1,7 @@
 namespace Cydano.FormulaEngine.Validation;
 
 /// <summary>
-/// Stable diagnostic codes surfaced in <see cref="FormulaDiagnostic.Code"/>.
+/// Stable diagnostic codes surfaced in <see cref="ValidationDiagnostic.Code"/>.
 /// UI layers should branch on these codes rather than on human-readable
 /// message strings.
 /// </summary>
