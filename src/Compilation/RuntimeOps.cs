@@ -398,7 +398,7 @@ internal static class RuntimeOps
 
     /// <summary><c>ROUND(value, decimals)</c> uses <c>HALF_AWAY_FROM_ZERO</c> when no mode is named.</summary>
     internal static FormulaValue RoundDefault(FormulaValue value, FormulaValue decimals, TraceCollector? trace) =>
-        RoundCore(value, decimals, "HALF_AWAY_FROM_ZERO", trace);
+        RoundCore(value, decimals, RoundingModes.HalfAwayFromZero, trace);
 
     /// <summary><c>ROUND(value, decimals, mode)</c> applies one of the supported rounding modes.</summary>
     internal static FormulaValue RoundWithMode(
@@ -408,7 +408,7 @@ internal static class RuntimeOps
         if (!RoundingModes.IsKnown(modeName))
         {
             throw new FormulaEvaluationException(
-                $"Unknown ROUND mode '{modeName}'. Supported modes: AWAY_FROM_ZERO, HALF_AWAY_FROM_ZERO.");
+                $"Unknown ROUND mode '{modeName}'. Supported modes: {RoundingModes.Supported}.");
         }
 
         return RoundCore(value, decimals, modeName, trace);
@@ -427,7 +427,7 @@ internal static class RuntimeOps
         }
 
         // AWAY_FROM_ZERO rounds directionally: up for non-negative values, down for negative ones.
-        var midpoint = string.Equals(mode, "AWAY_FROM_ZERO", StringComparison.Ordinal)
+        var midpoint = string.Equals(mode, RoundingModes.AwayFromZero, StringComparison.Ordinal)
             ? (number >= 0m ? MidpointRounding.ToPositiveInfinity : MidpointRounding.ToNegativeInfinity)
             : MidpointRounding.AwayFromZero;
         var result = FormulaValue.Of(decimal.Round(number, (int)places, midpoint), ValueKind.Number);

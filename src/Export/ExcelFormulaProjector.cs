@@ -180,14 +180,14 @@ public static class ExcelFormulaProjector
         {
             // With two arguments the mode defaults to HALF_AWAY_FROM_ZERO; a third argument must
             // be literal text.
-            var mode = args.Length == 2 ? "HALF_AWAY_FROM_ZERO" : Text(args[2], "ROUND mode", path);
+            var mode = args.Length == 2 ? RoundingModes.HalfAwayFromZero : Text(args[2], "ROUND mode", path);
             if (!RoundingModes.IsKnown(mode))
             {
                 return Error();
             }
 
             // HALF_AWAY_FROM_ZERO is the default mode; omitting it keeps the projection as small as the source's intent.
-            var rounded = mode == "HALF_AWAY_FROM_ZERO"
+            var rounded = mode == RoundingModes.HalfAwayFromZero
                 ? new FunctionNode("ROUND", [args[0], args[1]])
                 : new FunctionNode("ROUND", [args[0], args[1], new TextNode(mode)]);
 

@@ -1,4 +1,5 @@
 using Cydano.FormulaEngine.Ast;
+using Cydano.FormulaEngine.Compilation;
 
 namespace Cydano.FormulaEngine.Parsing;
 
@@ -50,7 +51,7 @@ internal static class ExcelCallLowering
 
             case "ROUNDUP":
                 return arguments.Count == 2
-                    ? new FunctionNode("ROUND", arguments[0], arguments[1], new TextNode("AWAY_FROM_ZERO"))
+                    ? new FunctionNode("ROUND", arguments[0], arguments[1], new TextNode(RoundingModes.AwayFromZero))
                     : throw Refuse("ROUNDUP takes a value and a number of digits; write ROUNDUP(x,d)", position);
 
             default:

@@ -1,6 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text.RegularExpressions;
 using Cydano.FormulaEngine.Ast;
+using Cydano.FormulaEngine.Compilation;
 using Cydano.FormulaEngine.Serialization;
 
 namespace Cydano.FormulaEngine.Parsing;
@@ -235,7 +236,7 @@ public static class ExcelFormulaPrinter
                     // A one-argument CEIL becomes CEILING with significance 1.
                     return new Rendered(Call("CEILING", [value.Text, "1"]), PrimaryLevel);
                 }
-                case "ROUND" when node.Arguments.Count == 3 && node.Arguments[2] is TextNode { Value: "AWAY_FROM_ZERO" }:
+                case "ROUND" when node.Arguments.Count == 3 && node.Arguments[2] is TextNode { Value: RoundingModes.AwayFromZero }:
                 {
                     var value = Visit(node.Arguments[0], "args[0]");
                     var decimals = Visit(node.Arguments[1], "args[1]");

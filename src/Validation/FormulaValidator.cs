@@ -669,7 +669,7 @@ public static class FormulaValidator
                         "args[2]",
                         ValidationSeverity.Error,
                         ValidationCodes.TypeMismatch,
-                        $"Unknown ROUND mode '{named.Value}'. Supported modes: AWAY_FROM_ZERO, HALF_AWAY_FROM_ZERO.");
+                        $"Unknown ROUND mode '{named.Value}'. Supported modes: {RoundingModes.Supported}.");
                 }
             }
 
