@@ -7,7 +7,7 @@ using Cydano.FormulaEngine.Serialization;
 namespace Cydano.FormulaEngine.Compilation;
 
 /// <summary>
-/// Lowers an AST into a delegate through an expression tree (CLAUDE.md §4.1).
+/// Lowers an AST into a delegate through an expression tree.
 ///
 /// Every evaluation-time decision — dispatch, operator resolution, argument
 /// types — has already happened by the time the delegate exists. Execution is
@@ -263,8 +263,7 @@ public static class FormulaCompiler
     /// <summary>
     /// Runtime helpers referenced by <see cref="MethodInfo"/> rather than written
     /// as lambdas, so the expression tree — and therefore the compiled formula —
-    /// shows exactly which operation ran. These are the instructions in the
-    /// instruction set of CLAUDE.md §6.5.
+    /// shows exactly which operation ran.
     /// </summary>
     private static class Ops
     {

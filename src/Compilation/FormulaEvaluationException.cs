@@ -5,7 +5,7 @@ namespace Cydano.FormulaEngine.Compilation;
 /// reference, an unresolved lookup, an invalid shape, an overflow.
 ///
 /// Distinct from <see cref="FormulaCompileException"/>: that means the
-/// tree can never run, <em>regardless of input</em> (§6.5). An evaluation
+/// tree can never run, <em>regardless of input</em>. An evaluation
 /// exception means a well-formed formula met data it could not accommodate, so
 /// callers may handle it per run without rebuilding the compiled artefact.
 /// </summary>

@@ -1,12 +1,12 @@
 namespace Cydano.FormulaEngine.Compilation;
 
 /// <summary>
-/// The contract the formula language guarantees (CLAUDE.md §4.2), held as data
+/// The contract the formula language guarantees, held as data
 /// rather than only as switch cases — so the arity a formula was type-checked
 /// against and the arity a function is emitted with cannot disagree.
 ///
 /// The cross-domain functions — SLAB, POLICY, RATE, QTY, WAGE and the date
-/// functions (§4.3, §4.6) — are registered here alongside the arithmetic ones.
+/// functions — are registered here alongside the arithmetic ones.
 /// </summary>
 internal static class FunctionRegistry
 {

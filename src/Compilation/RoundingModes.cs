@@ -3,7 +3,7 @@ namespace Cydano.FormulaEngine.Compilation;
 /// <summary>
 /// The rounding modes the engine guarantees, stated in formula source so every
 /// rounding step is self-documenting and what-if explanations can show which
-/// convention was applied (CLAUDE.md §4.2, §6.5).
+/// convention was applied.
 /// </summary>
 internal static class RoundingModes
 {

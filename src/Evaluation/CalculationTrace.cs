@@ -1,6 +1,6 @@
 namespace Cydano.FormulaEngine.Evaluation;
 
-/// <summary>An ordered, versioned record of a calculation (PRD §7.4).</summary>
+/// <summary>An ordered, versioned record of a calculation.</summary>
 public sealed class CalculationTrace
 {
     /// <summary>

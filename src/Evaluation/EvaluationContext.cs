@@ -4,7 +4,7 @@ namespace Cydano.FormulaEngine.Evaluation;
 
 /// <summary>
 /// The bound inputs for one evaluation: definition names map to the runtime inputs, bound values, and rule tables
-/// the signature declares (PRD §7.2).
+/// the signature declares.
 /// </summary>
 public sealed class EvaluationContext
 {

@@ -1,6 +1,6 @@
 namespace Cydano.FormulaEngine.Evaluation;
 
-/// <summary>The outcome of evaluating a formula: a typed value plus an optional trace (PRD §7.4).</summary>
+/// <summary>The outcome of evaluating a formula: a typed value plus an optional trace.</summary>
 public sealed class EvaluationResult
 {
     /// <summary>

@@ -2,7 +2,7 @@ using Cydano.FormulaEngine.Ast;
 
 namespace Cydano.FormulaEngine.Evaluation;
 
-/// <summary>A typed value the evaluator computes, binds, and returns (PRD §7.4). This is a value type.</summary>
+/// <summary>A typed value the evaluator computes, binds, and returns. This is a value type.</summary>
 public readonly struct FormulaValue : IEquatable<FormulaValue>
 {
     private readonly decimal _number;

@@ -1,7 +1,7 @@
 namespace Cydano.FormulaEngine.Evaluation;
 
 /// <summary>
-/// A policy value together with its policy-resolution metadata (PRD §6.3): which hierarchy level resolved and the
+/// A policy value together with its policy-resolution metadata: which hierarchy level resolved and the
 /// policy version, so traces state <c>resolved = PARAMETER</c> and <c>version = v0.1.0</c>.
 /// </summary>
 public sealed class PolicyValue

@@ -3,7 +3,7 @@ namespace Cydano.FormulaEngine.Evaluation;
 /// <summary>
 /// A contiguous, policy-defined range of a slab table: from <see cref="From"/> up to, but not including,
 /// <see cref="To"/>. Bands are authored as regulation rows with a lower and an upper bound and are consumed directly
-/// as policies (PRD §6.3) — there is no formula text.
+/// as policies — there is no formula text.
 /// </summary>
 public sealed class SlabBand
 {

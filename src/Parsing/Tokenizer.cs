@@ -1,6 +1,6 @@
 namespace Cydano.FormulaEngine.Parsing;
 
-/// <summary>Converts formula source (grammar §11) into tokens, ending with <see cref="TokenKind.EndOfInput"/>.</summary>
+/// <summary>Converts formula source into tokens, ending with <see cref="TokenKind.EndOfInput"/>.</summary>
 internal static class Tokenizer
 {
     /// <summary>
