@@ -125,16 +125,16 @@ public static class ExcelFormulaPrinter
                     ? [left, "TRUE", right] : [left, right, "FALSE"]), PrimaryLevel);
             }
             var level = Level(node.Operator);
-            var left2 = Visit(node.Left, "left");
-            var right2 = Visit(node.Right, "right");
+            var leftOperand = Visit(node.Left, "left");
+            var rightOperand = Visit(node.Right, "right");
             // Comparisons never chain unparenthesized, so a comparison on the left of another
             // comparison is wrapped: (a=b)=c.
-            var leftText = left2.Level < level || (level == ComparisonLevel && left2.Level == ComparisonLevel)
-                ? "(" + left2.Text + ")" : left2.Text;
+            var leftText = leftOperand.Level < level || (level == ComparisonLevel && leftOperand.Level == ComparisonLevel)
+                ? "(" + leftOperand.Text + ")" : leftOperand.Text;
             // The right operand is wrapped at equal level to keep left association, so a-(b-c)
             // keeps its parentheses; a negated right operand is wrapped too.
-            var rightText = right2.Level <= level || right2.Level == PrefixLevel
-                ? "(" + right2.Text + ")" : right2.Text;
+            var rightText = rightOperand.Level <= level || rightOperand.Level == PrefixLevel
+                ? "(" + rightOperand.Text + ")" : rightOperand.Text;
             return new(leftText + Symbol(node.Operator) + rightText, level);
         }
 
@@ -145,8 +145,7 @@ public static class ExcelFormulaPrinter
                 if (!WorkbookFunctions.Contains(node.Name) && !IsBound(node.Name)
                     && declaredFunctions?.Contains(node.Name) != true)
                     throw Refuse($"'{node.Name}' is not a supported workbook calculation function");
-                var name = node.Name;
-                if (name is "LET" or "LAMBDA") return Binding(node);
+                if (node.Name is "LET" or "LAMBDA") return Binding(node);
             }
             // PCT, CEIL and ROUND with AWAY_FROM_ZERO are rewritten to Excel forms before the name
             // checks below.
