@@ -1,4 +1,3 @@
-using System.Threading;
 using Cydano.FormulaEngine.Ast;
 using Cydano.FormulaEngine.Serialization;
 

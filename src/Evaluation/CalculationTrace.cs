@@ -24,7 +24,7 @@ public sealed class TraceEntry
     public TraceEntry(TraceEntryKind kind, string name, FormulaValue value, string? detail = null)
     {
         // Every step needs a visible name, so a null, empty or whitespace name is refused.
-        System.ArgumentException.ThrowIfNullOrWhiteSpace(name);
+        ArgumentException.ThrowIfNullOrWhiteSpace(name);
         Kind = kind;
         Name = name;
         Value = value;

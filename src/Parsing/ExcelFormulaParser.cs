@@ -15,11 +15,11 @@ public static class ExcelFormulaParser
     {
         private const int MaxDepth = 200;
 
-        private readonly System.Collections.Generic.List<ExcelToken> _tokens;
+        private readonly List<ExcelToken> _tokens;
         private int _index;
         private int _depth;
 
-        internal Parser(System.Collections.Generic.List<ExcelToken> tokens) => _tokens = tokens;
+        internal Parser(List<ExcelToken> tokens) => _tokens = tokens;
 
         private ExcelToken Current => _tokens[_index];
 
@@ -236,7 +236,7 @@ public static class ExcelFormulaParser
             var canonical = name.Text.ToUpperInvariant();
             Advance();
 
-            var args = new System.Collections.Generic.List<FormulaNode>();
+            var args = new List<FormulaNode>();
 
             // "F()" yields an empty argument list; once one argument is present, every slot after
             // a comma must hold a value.
@@ -313,7 +313,7 @@ public static class ExcelFormulaParser
         {
             // An explicit stack keeps this walk from overflowing on the very trees it is meant to
             // reject.
-            var stack = new System.Collections.Generic.Stack<(FormulaNode Node, int Depth)>();
+            var stack = new Stack<(FormulaNode Node, int Depth)>();
             stack.Push((root, 1));
 
             while (stack.Count > 0)

@@ -1,3 +1,4 @@
+using Cydano.FormulaEngine.Ast;
 using Cydano.FormulaEngine.Serialization;
 using static Cydano.FormulaEngine.Parsing.ExcelTokenKind;
 
@@ -377,4 +378,4 @@ internal static class ExcelTokenizer
 /// </summary>
 /// <param name="Name">The function's name.</param>
 /// <param name="Expression">The function's expression tree.</param>
-public sealed record ExcelWorkbookFunction(string Name, Cydano.FormulaEngine.Ast.FormulaNode Expression);
+public sealed record ExcelWorkbookFunction(string Name, FormulaNode Expression);

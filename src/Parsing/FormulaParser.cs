@@ -1,6 +1,5 @@
 using System.Globalization;
 using Cydano.FormulaEngine.Ast;
-using Cydano.FormulaEngine.Parsing;
 
 namespace Cydano.FormulaEngine.Parsing;
 /// <summary>
