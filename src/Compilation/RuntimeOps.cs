@@ -359,7 +359,7 @@ internal static class RuntimeOps
         return value;
     }
 
-    // ----- CHECK / GUARD / VALUE conditions -----
+    // ----- Conditions -----
 
     /// <summary>Reads an <c>if</c>/<c>when</c> condition, which must be boolean.</summary>
     internal static bool Condition(FormulaValue value)

@@ -31,6 +31,6 @@ public sealed class SlabBand
     /// <summary>Exclusive upper bound of the band, or <c>null</c> for an open-ended top band.</summary>
     public decimal? To { get; }
 
-    /// <summary>The band's value: a money amount under <c>Bracket</c> mode, a rate under <c>Progressive</c> mode.</summary>
+    /// <summary>The band's value: a fixed amount in an <c>Amount</c> table, a rate in a <c>Rate</c> table.</summary>
     public decimal Value { get; }
 }

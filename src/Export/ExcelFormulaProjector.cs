@@ -252,9 +252,9 @@ public static class ExcelFormulaProjector
                 for (var i = table.Bands.Count - 1; i >= 0; i--)
                 {
                     var band = table.Bands[i];
-                    // When the table's value kind is not the default, the band value is multiplied
+                    // When the table's value kind is not Amount, the band value is multiplied
                     // by the input; otherwise the band value is returned as it is.
-                    FormulaNode value = table.ValueKind != default ? Op(BinaryOperator.Multiply, Num(band.Value), input) : Num(band.Value);
+                    FormulaNode value = table.ValueKind != SlabValueKind.Amount ? Op(BinaryOperator.Multiply, Num(band.Value), input) : Num(band.Value);
                     FormulaNode when = Op(BinaryOperator.GreaterThanOrEqual, input, Num(band.From));
                     if (band.To is { } upper)
                     {
@@ -272,7 +272,7 @@ public static class ExcelFormulaProjector
                 return Error();
             }
 
-            // Progressive: band contributions in order on contiguous bands; a gap between bands contributes nothing,
+            // Marginal: band contributions in order on contiguous bands; a gap between bands contributes nothing,
             // and exceeding the covered domain is the evaluator's error.
             FormulaNode total = Num(0m);
             // domainEnd follows the highest upper bound seen so far; each band that starts above

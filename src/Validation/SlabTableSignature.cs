@@ -8,7 +8,7 @@ namespace Cydano.FormulaEngine.Validation;
 public readonly struct SlabTableSignature
 {
     /// <summary>A signature for the inputs a slab call is lint-checked against.</summary>
-    /// <param name="mode">Whether the table is applied marginally or incrementally.</param>
+    /// <param name="mode">Whether the table is looked up or applied marginally.</param>
     /// <param name="valueKind">What the table's value is about.</param>
     public SlabTableSignature(SlabMode mode, SlabValueKind valueKind)
     {
@@ -18,7 +18,7 @@ public readonly struct SlabTableSignature
         ValueKind = valueKind;
     }
 
-    /// <summary>Whether the table is applied marginally or incrementally.</summary>
+    /// <summary>Whether the table is looked up or applied marginally.</summary>
     public SlabMode Mode { get; }
 
     /// <summary>What the table's value is about.</summary>
